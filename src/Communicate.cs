@@ -220,14 +220,14 @@ namespace AldeVik.Handshake
 
 			// nBytesRead receives the count written. It is not checked, so a short write only
 			// shows up later as a bad or short reply.
-			lRC = NativeMethods.SiWrite(hElink, ref byCommandCode[0], nBytesWritten, ref nBytesRead, null);
+			lRC = NativeMethods.SiWrite(hElink, ref byCommandCode[0], nBytesWritten, ref nBytesRead, IntPtr.Zero);
 
 			if(lRC.Equals(ReturnCodes.Success))								//	SiWrite success
 			{
 				// The 20 ms pause gives the unit time to answer before SiRead runs. Removing it
 				// makes incomplete replies (ReadError) more likely.
 				Thread.Sleep(20);											//	wait the E-Link to response
-				lRC = NativeMethods.SiRead(hElink, ref byRecvData[0], nWanted, ref nBytesReceived, null);
+				lRC = NativeMethods.SiRead(hElink, ref byRecvData[0], nWanted, ref nBytesReceived, IntPtr.Zero);
 				if(lRC.Equals(ReturnCodes.Success))							//	SiRead success
 				{
 					// Any reply other than exactly 8 bytes is reported as ReadError, even when
@@ -255,7 +255,7 @@ namespace AldeVik.Handshake
 					{
 						byte[] byTransmitData = new byte[]{0xFF};
 						nBytesWritten = 1;
-						lRC = NativeMethods.SiWrite(hElink, ref byTransmitData[0], nBytesWritten, ref nBytesRead, null);
+						lRC = NativeMethods.SiWrite(hElink, ref byTransmitData[0], nBytesWritten, ref nBytesRead, IntPtr.Zero);
 					}
 				}
 			}								//	SiWrite fail ... or, end of SiWrite
@@ -296,11 +296,11 @@ namespace AldeVik.Handshake
 			int nWanted = 8;
 			int nBytesReceived = 0;
 			
-			lRC = NativeMethods.SiWrite(hElink, ref byRequestCode[0], nBytesWritten, ref nBytesRead, null);
+			lRC = NativeMethods.SiWrite(hElink, ref byRequestCode[0], nBytesWritten, ref nBytesRead, IntPtr.Zero);
 			if(lRC.Equals(ReturnCodes.Success))									//	SiWrite success
 			{
 				Thread.Sleep(20);												//	wait the E-Link to response
-				lRC = NativeMethods.SiRead(hElink, ref byRecvData[0], nWanted, ref nBytesReceived, null);
+				lRC = NativeMethods.SiRead(hElink, ref byRecvData[0], nWanted, ref nBytesReceived, IntPtr.Zero);
 				if(lRC.Equals(ReturnCodes.Success))								//	SiRead success
 				{
 					if(nBytesReceived != 8)										//	Response incomplete
@@ -343,7 +343,7 @@ namespace AldeVik.Handshake
 							{
 								byte[] byTransmitData = new byte[]{0xFF};
 								nBytesWritten = 1;
-								lRC = NativeMethods.SiWrite(hElink, ref byTransmitData[0], nBytesWritten, ref nBytesRead, null);
+								lRC = NativeMethods.SiWrite(hElink, ref byTransmitData[0], nBytesWritten, ref nBytesRead, IntPtr.Zero);
 								Thread.Sleep(3);
 							}
 						}
@@ -957,9 +957,9 @@ namespace AldeVik.Handshake
 			lRC = LinRequest(hElink, byRequestCode, byResponse);							//	LinRequest process
 			if(lRC.Equals(ReturnCodes.Success))												//	LinRequest success
 			{
-				// 10 is added to the raw hundredths before scaling. Example: 0x01 0x2C ->
-				// (300+10)/100 = 3.10 m/s. Stroke length 0x05DC -> 1.5 m.
-				dblSpeed = ((byResponse[0]*256 + byResponse[1] + 10)/100.0);				//	unit -> m/sec
+				// The speed is in hundredths. Example: 0x01 0x2C -> 300/100 = 3.00 m/s. Stroke
+				// length 0x05DC -> 1.5 m.
+				dblSpeed = ((byResponse[0]*256 + byResponse[1])/100.0);						//	unit -> m/sec
 				dblStrokeLength = ((byResponse[2]*256 + byResponse[3])/1000.0);				//	unit -> m
 			}
 

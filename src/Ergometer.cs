@@ -640,9 +640,9 @@ namespace AldeVik.Handshake
 					stroke_Number = dStrokeNumber;
 					stroke_Rate = byStrokeRate;
 
-					// The quadratic is evaluated on the previous poll's drag coefficient, since
-					// the new one is stored only below. Example with coefficient 0: 0.0005*45^2 -
-					// 0.045 + 25.5 = 26.4675, truncated to 26.
+					drag_Coefficient = byDragCoeff;
+					// The quadratic is evaluated on the drag coefficient just read. Example with
+					// coefficient 0: 0.0005*45^2 - 0.045 + 25.5 = 26.4675, truncated to 26.
 					int iStandardCoefficient = (int)(0.0005 * Math.Pow(drag_Coefficient + 45, 2) - 0.001 * (drag_Coefficient + 45) + 25.5);
 					// The same curve, shifted by 38 minus half the weight. With weight 76 the
 					// shift is 0, so both factors are equal and the speed passes through
@@ -653,7 +653,6 @@ namespace AldeVik.Handshake
 					// Power grows with the cube of speed: 2 m/s gives 2.8*8 = 22.4 W.
 					watts_ = 2.8 * Math.Pow(speed_, 3);
 					stroke_Length = dStrokeLength;
-					drag_Coefficient = byDragCoeff;
 					// Clears the stroke-finish flag after reading, so the next distance poll shows
 					// a new stroke.
 					is_Stroke_Finish = false;

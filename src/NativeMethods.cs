@@ -58,10 +58,7 @@ namespace AldeVik.Handshake
 		[DllImport("SiUSBXp.dll", EntryPoint = "SI_Open")]
 		internal static extern ReturnCodes SiOpen(int deviceNumber, ref IntPtr handle);
 
-		/// <summary>
-		/// Windows file names ignore case, so this loads the same DLL as the other imports.
-		/// </summary>
-		[DllImport("SiUSBXP.dll", EntryPoint = "SI_Close")]
+		[DllImport("SiUSBXp.dll", EntryPoint = "SI_Close")]
 		internal static extern ReturnCodes SiClose(IntPtr handle);
 
 		/// <summary>
@@ -69,10 +66,10 @@ namespace AldeVik.Handshake
 		/// the array space from that element on.
 		/// </summary>
 		[DllImport("SiUSBXp.dll", EntryPoint = "SI_Read")]
-		internal static extern ReturnCodes SiRead(IntPtr handle, ref byte buffer, int bytesToRead, ref int bytesReturned, Overlapped flag);
+		internal static extern ReturnCodes SiRead(IntPtr handle, ref byte buffer, int bytesToRead, ref int bytesReturned, IntPtr flag);
 
 		[DllImport("SiUSBXp.dll", EntryPoint = "SI_Write")]
-		internal static extern ReturnCodes SiWrite(IntPtr handle, ref byte buffer, int bytesToWrite, ref int bytesWritten, Overlapped flag);
+		internal static extern ReturnCodes SiWrite(IntPtr handle, ref byte buffer, int bytesToWrite, ref int bytesWritten, IntPtr flag);
 
 		[DllImport("SiUSBXp.dll", EntryPoint = "SI_FlushBuffers")]
 		internal static extern ReturnCodes SiFlushBuffers(IntPtr handle, byte flushTransmit, byte flushReceive);

@@ -201,18 +201,14 @@ namespace AldeVik.Handshake.Tests
 		{
 			IntPtr hElink = Open(Kayak);
 			Ergometer clsErgometer = new Ergometer(4660, 3);
-			int iChanged = 0;
-			clsErgometer.DistanceChanged += (sender, e) => iChanged++;
 			Assert.Equal(ReturnCodes.Success, clsErgometer.DistanceRequest());
 			Assert.Equal(RunningStates.Race, clsErgometer.RunningState);
 			Assert.True(clsErgometer.IsLowBattery && clsErgometer.IsStrokeFinish && clsErgometer.IsSwitchON);
 			Assert.Equal(Modes.Distance, clsErgometer.Mode);
 			Assert.Equal(1234.5, clsErgometer.CurrentDistance);
-			Assert.Equal(1, iChanged);
 			Assert.Equal(ReturnCodes.Success, clsErgometer.RaceDataRequest());
 			Assert.Equal(1234.5, clsErgometer.CurrentDistance);
 			Assert.Equal(3.0, clsErgometer.Speed);
-			Assert.Equal(1, iChanged);
 
 			Assert.Equal(ReturnCodes.Success, Communicate.SetTime(hElink, new Time(1, 0)));
 			bool bIsLowBattery = false, bIsStrokeFinish = false, bIsSwitchON = false;

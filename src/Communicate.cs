@@ -105,7 +105,7 @@ namespace AldeVik.Handshake
 		public static ReturnCodes ELinkOpen(int dDeviceIndex, ref IntPtr hElink)
 		{
 			// Open, baud rate and timeouts are applied in that order. Any failure zeroes the
-			// handle so callers can test it, but a handle already opened is not closed here.
+			// handle so callers can test it; a handle already opened is closed first.
 			ReturnCodes	lRC = NativeMethods.SiOpen(dDeviceIndex, ref hElink);
 			if(!lRC.Equals(ReturnCodes.Success))
 			{
@@ -116,6 +116,7 @@ namespace AldeVik.Handshake
 				lRC = NativeMethods.SiSetBaudRate(hElink, 9600);
 				if(!lRC.Equals(ReturnCodes.Success))
 				{
+					NativeMethods.SiClose(hElink);
 					hElink = (IntPtr)0;
 				}
 				else
@@ -125,6 +126,7 @@ namespace AldeVik.Handshake
 					lRC = NativeMethods.SiSetTimeouts(20, 20);
 					if(!lRC.Equals(ReturnCodes.Success))
 					{
+						NativeMethods.SiClose(hElink);
 						hElink = (IntPtr)0;
 					}
 				}

@@ -109,7 +109,7 @@ namespace AldeVik.Handshake
 			ReturnCodes	lRC = NativeMethods.SiOpen(dDeviceIndex, ref hElink);
 			if(!lRC.Equals(ReturnCodes.Success))
 			{
-				hElink = (IntPtr)0;
+				hElink = IntPtr.Zero;
 			}
 			else
 			{
@@ -117,7 +117,7 @@ namespace AldeVik.Handshake
 				if(!lRC.Equals(ReturnCodes.Success))
 				{
 					NativeMethods.SiClose(hElink);
-					hElink = (IntPtr)0;
+					hElink = IntPtr.Zero;
 				}
 				else
 				{
@@ -127,7 +127,7 @@ namespace AldeVik.Handshake
 					if(!lRC.Equals(ReturnCodes.Success))
 					{
 						NativeMethods.SiClose(hElink);
-						hElink = (IntPtr)0;
+						hElink = IntPtr.Zero;
 					}
 				}
 			}
@@ -167,7 +167,6 @@ namespace AldeVik.Handshake
 				try
 				{
 					string serialStr = productSn.ToString();
-					CultureInfo provider = new CultureInfo("en-US");
 					serialNumber = System.Convert.ToInt32(serialStr, 10);
 				}
 				catch(OverflowException)
@@ -774,7 +773,7 @@ namespace AldeVik.Handshake
 
 					// In mode 2 the target time is zeroed, so the caller never keeps a stale time
 					// alongside a distance target.
-					clsTargetTime.Reset(Convert.ToInt16(0), Convert.ToByte(0), Convert.ToByte(0));
+					clsTargetTime.Reset(0, 0, 0);
 				}
 			}
 

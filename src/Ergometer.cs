@@ -257,7 +257,7 @@ namespace AldeVik.Handshake
 			current_Time = new Time();
 			// Only this constructor sets a default weight; the other two leave it at 0, which
 			// changes the speed correction in StrokeRequest.
-			paddler_Weight = (byte)76;
+			paddler_Weight = 76;
 		}
 
 		public virtual ReturnCodes SetLane(IntPtr eLinkHandle, byte byLaneNumber)
@@ -525,16 +525,14 @@ namespace AldeVik.Handshake
 			bool bIsLowBattery = false;
 			bool bIsStrokeFinish = false;
 			bool bIsSwitchON = false;
-			byte byTargetMode = byte.MaxValue;
+			byte byRunningStatus = byte.MaxValue;
 			byte byCurrentMode = byte.MaxValue;
 			double dCurrentDistance = -1.0;
-			ReturnCodes Result = Communicate.DistanceRequest(eLinkHandle, lane_Number, ref bIsLowBattery, ref bIsStrokeFinish, ref bIsSwitchON, ref byCurrentMode, ref byTargetMode, ref dCurrentDistance);
+			ReturnCodes Result = Communicate.DistanceRequest(eLinkHandle, lane_Number, ref bIsLowBattery, ref bIsStrokeFinish, ref bIsSwitchON, ref byCurrentMode, ref byRunningStatus, ref dCurrentDistance);
 
 			if(Result.Equals(ReturnCodes.Success))
 			{
-				// Although this variable is named as a target mode, it holds the running-state
-				// code 1 to 5.
-				switch(byTargetMode)
+				switch(byRunningStatus)
 				{
 					case 1:
 						running_State = RunningStates.Setup;
@@ -649,7 +647,7 @@ namespace AldeVik.Handshake
 					// unchanged.
 					int iWeightCoefficient = (int)(0.0005 * Math.Pow((drag_Coefficient + 45) + 38 - paddler_Weight / 2.0, 2) - 0.001 * ((drag_Coefficient + 45) + 38 - paddler_Weight / 2.0) + 25.5);
 
-					speed_ = dSpeed * (double) iWeightCoefficient / (double) iStandardCoefficient;
+					speed_ = dSpeed * iWeightCoefficient / iStandardCoefficient;
 					// Power grows with the cube of speed: 2 m/s gives 2.8*8 = 22.4 W.
 					watts_ = 2.8 * Math.Pow(speed_, 3);
 					stroke_Length = dStrokeLength;
@@ -696,15 +694,15 @@ namespace AldeVik.Handshake
 			bool bIsLowBattery = false;
 			bool bIsStrokeFinish = false;
 			bool bIsSwitchON = false;
-			byte byTargetMode = byte.MaxValue;
+			byte byRunningStatus = byte.MaxValue;
 			byte byCurrentMode = byte.MaxValue;
 			double dCurrentDistance = -1.0;
 			double dSpeed = -1.0;
-			ReturnCodes Result = Communicate.RaceRequest(eLinkHandle, lane_Number, ref bIsLowBattery, ref bIsStrokeFinish, ref bIsSwitchON, ref byCurrentMode, ref byTargetMode, ref dCurrentDistance, ref dSpeed);
+			ReturnCodes Result = Communicate.RaceRequest(eLinkHandle, lane_Number, ref bIsLowBattery, ref bIsStrokeFinish, ref bIsSwitchON, ref byCurrentMode, ref byRunningStatus, ref dCurrentDistance, ref dSpeed);
 
 			if(Result.Equals(ReturnCodes.Success))
 			{
-				switch(byTargetMode)
+				switch(byRunningStatus)
 				{
 					case 1:
 						running_State = RunningStates.Setup;

@@ -753,11 +753,11 @@ namespace AldeVik.Handshake
 				// leave them at the reset values.
 				byMode = (byte)((byResponse[0] & 0xF0) >> 4);
 				bySettingBit = (byte)(byResponse[0] & 0x0F);
-				if(byMode == 1)															//	conditions: Distance -> 1
+				if(byMode == 1)															//	conditions: Time -> 1
 				{
 					clsTargetTime.Reset(byResponse);
 				}
-				else if(byMode == 2) 													//	conditions: Time -> 2
+				else if(byMode == 2) 													//	conditions: Distance -> 2
 				{
 					byTempResponse = new byte[6];
 					// Six BCD nibbles become a distance with one decimal. Example: 0x12 0x34 0x56

@@ -105,7 +105,7 @@ namespace AldeVik.Handshake
 		public static ReturnCodes ELinkOpen(int dDeviceIndex, ref IntPtr hElink)
 		{
 			// Open, baud rate and timeouts are applied in that order. Any failure zeroes the
-			// handle so callers can test it; a handle already opened is closed first.
+			// handle so callers can test it; when SiOpen succeeded, that handle is closed before.
 			ReturnCodes	lRC = NativeMethods.SiOpen(dDeviceIndex, ref hElink);
 			if(!lRC.Equals(ReturnCodes.Success))
 			{
